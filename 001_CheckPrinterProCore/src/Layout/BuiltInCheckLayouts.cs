@@ -49,7 +49,7 @@ public static class BuiltInCheckLayouts
     {
         // Origin and revision are set as init properties because they are not part of the
         // positional constructor.
-        Origin = LayoutOrigin.BuiltIn,
+        Origin = LayoutOrigin.BuiltInDefault,
         LayoutRevision = 3
     };
 }

@@ -6,8 +6,8 @@ public sealed record LayoutTextStyle(
     string FontFamily,
     float SizeInPoints,
     bool Bold,
-    LayoutHorizontalAlignment HorizontalAlignment,
-    LayoutVerticalAlignment VerticalAlignment);
+    LayoutHorizontalAlignment HorizontalAlignment = LayoutHorizontalAlignment.Left,
+    LayoutVerticalAlignment VerticalAlignment = LayoutVerticalAlignment.Center);
 
 /// <summary>
 /// The text is placed within Bounds and aligned there by the style's horizontal and vertical

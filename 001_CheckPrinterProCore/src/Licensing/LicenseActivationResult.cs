@@ -7,4 +7,4 @@ public sealed record LicenseActivationResult(
     bool Succeeded,
     LicenseStatus Status,
     SignedLicenseDocument? LicenseDocument,
-    string ErrorCode);
+    string? ErrorCode = null);

@@ -10,4 +10,4 @@ public sealed record LicenseRefreshResult(
     LicenseStatus Status,
     SignedLicenseDocument? UpdatedDocument,
     DateTimeOffset? RefreshedAtUtc,
-    string ErrorCode);
+    string? ErrorCode = null);

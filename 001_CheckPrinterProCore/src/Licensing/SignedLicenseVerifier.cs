@@ -84,7 +84,7 @@ public static class SignedLicenseVerifier
         {
             // Verification runs inside this try so that a malformed key stored under a known key
             // id is reported as InvalidSignature rather than thrown to the caller.
-            using var ecdsa = ECDsa.Create();
+            using var ecdsa = new BouncyCastleECDsa();
             ecdsa.ImportSubjectPublicKeyInfo(publicKeyBytes, out var bytesRead);
             // A key blob with trailing bytes after the SubjectPublicKeyInfo is rejected even when
             // the prefix imports cleanly.
@@ -133,7 +133,7 @@ public static class SignedLicenseVerifier
 
         // When the service cannot be reached, a locally verified license is still valid; only the
         // state and message differ from Active.
-        return Status(serviceUnavailable ? LicenseState.ServiceUnavailable : LicenseState.Active,
+        return Status(serviceUnavailable ? LicenseState.LicensingServiceUnavailable : LicenseState.Active,
             serviceUnavailable
                 ? "Licensing service is temporarily unavailable. Your existing activation remains valid."
                 : $"CheckPrinter Pro {expectedMajorVersion} is activated on this computer.",

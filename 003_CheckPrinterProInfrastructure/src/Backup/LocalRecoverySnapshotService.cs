@@ -61,9 +61,9 @@ public sealed class LocalRecoverySnapshotService
 
     private static async Task CopyFileAsync(string source, string destination, CancellationToken cancellationToken)
     {
-        await using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read);
         // CreateNew fails if the destination already exists instead of overwriting it.
-        await using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, FileOptions.WriteThrough);
+        using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, FileOptions.WriteThrough);
         await input.CopyToAsync(output, cancellationToken).ConfigureAwait(false);
         // Flushes the managed buffer, then forces the OS to write to disk so the copy survives a
         // crash.

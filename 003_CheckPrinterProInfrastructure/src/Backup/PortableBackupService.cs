@@ -301,7 +301,7 @@ public sealed class PortableBackupService
             "*.json",
             SearchOption.TopDirectoryOnly))
         {
-            await using var stream = new FileStream(
+            using var stream = new FileStream(
                 path,
                 FileMode.Open,
                 FileAccess.Read,
@@ -469,7 +469,7 @@ public sealed class PortableBackupService
         IReadOnlyList<BankProfile> backup,
         RestoreOptions options)
     {
-        if (options.Mode == RestoreMode.Replace)
+        if (options.Mode == RestoreMode.ReplaceCurrentData)
         {
             return backup.ToList();
         }
@@ -490,7 +490,7 @@ public sealed class PortableBackupService
                 result.Add(incoming);
                 continue;
             }
-            if (options.ProfileConflicts == ProfileConflictStrategy.Skip)
+            if (options.ProfileConflicts == ProfileConflictStrategy.KeepExisting)
             {
                 continue;
             }
@@ -522,7 +522,7 @@ public sealed class PortableBackupService
         IReadOnlyList<PrinterProfile> backup,
         RestoreMode mode)
     {
-        if (mode == RestoreMode.Replace)
+        if (mode == RestoreMode.ReplaceCurrentData)
         {
             return backup.ToList();
         }
@@ -545,7 +545,7 @@ public sealed class PortableBackupService
         IReadOnlyList<CheckLayout> backup,
         RestoreOptions options)
     {
-        if (options.Mode == RestoreMode.Replace)
+        if (options.Mode == RestoreMode.ReplaceCurrentData)
         {
             return backup.ToList();
         }
@@ -669,7 +669,7 @@ public sealed class PortableBackupService
     {
         // CreateNew throws if the file already exists, so two assets mapped to one name fail
         // staging instead of one silently replacing the other.
-        await using var stream = new FileStream(
+        using var stream = new FileStream(
             path,
             FileMode.CreateNew,
             FileAccess.Write,

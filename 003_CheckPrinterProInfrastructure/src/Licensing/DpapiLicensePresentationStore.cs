@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Security.Cryptography;
 using System.Text.Json;
-using CheckPrinterPro.Application.Security;
 using CheckPrinterPro.Infrastructure.Security;
 using CheckPrinterPro.Infrastructure.Storage;
 

@@ -86,7 +86,7 @@ public sealed record ProductionLicenseOptions(
     {
         try
         {
-            using ECDsa key = ECDsa.Create();
+            using ECDsa key = new BouncyCastleECDsa();
             key.ImportSubjectPublicKeyInfo(value, out int bytesRead);
             // The whole buffer must be consumed, so trailing bytes after the key are rejected, and
             // the key must be 256-bit.

@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Text.Json;
-using CheckPrinterPro.Core.Entitlements;
 using CheckPrinterPro.Core.Licensing;
 
 namespace CheckPrinterPro.Infrastructure.Licensing;
@@ -192,7 +191,7 @@ public sealed class ProductionLicenseService : ILicenseService
                 _options.ProductId,
                 _options.MajorVersion,
                 deviceId,
-                enforceCachedRevalidation: true,
+                serviceUnavailable: true,
                 _options.Environment,
                 _timeProvider.GetUtcNow());
             cachedStatus = await WithPresentationAsync(cachedStatus, cancellationToken).ConfigureAwait(false);
@@ -316,7 +315,7 @@ public sealed class ProductionLicenseService : ILicenseService
             _options.ProductId,
             _options.MajorVersion,
             deviceId,
-            enforceCachedRevalidation: false,
+            serviceUnavailable: false,
             _options.Environment,
             _timeProvider.GetUtcNow());
     }

@@ -50,7 +50,7 @@ public static class ReleaseManifestGenerator
         try
         {
             // CreateNew fails rather than overwriting if the temporary name already exists.
-            await using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write,
+            using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write,
                 FileShare.None, bufferSize: 4096, FileOptions.WriteThrough))
             {
                 await JsonSerializer.SerializeAsync(stream, manifest,

@@ -95,6 +95,7 @@ public sealed partial class JsonCheckLayoutStore : ICheckLayoutStore
         }
     }
 
-    [GeneratedRegex("^[A-Za-z0-9._-]+$")]
-    private static partial Regex SafeId();
+    private static Regex SafeId() => SafeIdPattern;
+
+    private static readonly Regex SafeIdPattern = new("^[A-Za-z0-9._-]+$", RegexOptions.Compiled);
 }

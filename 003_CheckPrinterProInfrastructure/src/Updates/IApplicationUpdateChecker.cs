@@ -20,3 +20,8 @@ public enum UpdateCheckStatus
     /// </summary>
     UnableToCheck,
 }
+
+/// <summary>
+/// The outcome of an update check and the message shown to the user.
+/// </summary>
+public sealed record UpdateCheckResult(UpdateCheckStatus Status, string Message);

@@ -31,17 +31,18 @@ public sealed class PrintJobCoordinator : IPrintJobCoordinator
         ArgumentNullException.ThrowIfNull(document);
         // Diagnostic output skips the licence check; production output without a service is
         // treated as an invalid signature.
-        LicenseStatus status = outputKind == PrintOutputKind.Diagnostic
-            ? new LicenseStatus(LicenseState.NotRequired)
+        LicenseStatus status = outputKind == PrintOutputKind.DiagnosticTestVoid
+            ? new LicenseStatus(LicenseState.NotRequired, null, "Diagnostic output needs no license.")
             : _licenseService is null
-                ? new LicenseStatus(LicenseState.InvalidSignature, Message: "No production license service is configured.")
+                ? new LicenseStatus(LicenseState.InvalidSignature, null, UserMessage: "No production license service is configured.")
                 : await _licenseService.GetStatusAsync(cancellationToken).ConfigureAwait(true);
         if (!PrintAuthorizationPolicy.CanSubmit(outputKind, status))
         {
             return new PrintJobResult(
                 PrintJobState.AuthorizationRequired,
-                DenialReason: status.State.ToString(),
-                Message: PrintAuthorizationPolicy.DenialMessage(status));
+                null,
+                TechnicalErrorType: status.State.ToString(),
+                UserMessage: PrintAuthorizationPolicy.DenialMessage(status));
         }
 
         try
@@ -49,13 +50,13 @@ public sealed class PrintJobCoordinator : IPrintJobCoordinator
             _submitDocument(document);
             // Submitted means the document was handed to the print system; it does not confirm the
             // pages came out.
-            return new PrintJobResult(PrintJobState.Submitted, SubmittedAtUtc: DateTimeOffset.UtcNow);
+            return new PrintJobResult(PrintJobState.Submitted, SubmittedAt: DateTimeOffset.UtcNow, null);
         }
         catch (Exception exception)
         {
             // Any print exception becomes a Failed result carrying only the exception type name,
             // so no exception reaches the caller.
-            return new PrintJobResult(PrintJobState.Failed, DenialReason: exception.GetType().FullName);
+            return new PrintJobResult(PrintJobState.Failed, null, TechnicalErrorType: exception.GetType().FullName);
         }
     }
 }
