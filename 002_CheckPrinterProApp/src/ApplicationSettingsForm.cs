@@ -63,7 +63,7 @@ public sealed class ApplicationSettingsForm : CheckPrinterProForm
         PreviewBeforePrint = _preview.Checked,
         LastSelectedProfileId = defaultProfileId
         ,
-        DefaultBackground = new CheckPrinterPro.Core.Profiles.BackgroundAppearance(Enum.Parse<CheckPrinterPro.Core.Profiles.BackgroundImageMode>(_backgroundMode.SelectedItem?.ToString() ?? "FillCrop"), (byte)_backgroundOpacity.Value, _enhancedReadability.Checked)
+        DefaultBackground = new CheckPrinterPro.Core.Profiles.BackgroundAppearance(Enum.Parse<CheckPrinterPro.Core.Profiles.BackgroundImageMode>(_backgroundMode.SelectedItem?.ToString() ?? "Cover"), (byte)_backgroundOpacity.Value, _enhancedReadability.Checked)
     };
     /// <summary>
     /// Appends a label and control as a new auto-sized row; rows are placed in call order.

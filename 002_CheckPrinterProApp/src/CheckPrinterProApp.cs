@@ -136,7 +136,7 @@ static class ReleaseSmokeVerifier
                 new CheckSheet(new[] { document }),
                 BuiltInCheckLayouts.Default,
                 PrinterProfile.Default,
-                previewDpi: 96);
+                dpi: 96);
             // A zero-sized bitmap counts as a render failure, since the size is the only output
             // checked.
             if (preview.Width <= 0 || preview.Height <= 0)
@@ -145,7 +145,7 @@ static class ReleaseSmokeVerifier
             }
             // Constructing the harness form checks that form creation succeeds; disposal happens
             // at the end of the using scope.
-            using var form = new RendererHarnessForm();
+            using var form = new ProductionMainForm();
             return 0;
         }
         catch (Exception exception)

@@ -167,9 +167,9 @@ public sealed class ProfileEditorForm : CheckPrinterProForm
         try
         {
             _status.Text = ""; ValidateFields();
-            // With no selection the mode falls back to "FillCrop". The drop-down only holds enum
+            // With no selection the mode falls back to "Cover" (Fill/Crop). The drop-down only holds enum
             // names, so the parse cannot see free text.
-            var appearance = new BackgroundAppearance(Enum.Parse<BackgroundImageMode>(_backgroundMode.SelectedItem?.ToString() ?? "FillCrop"),
+            var appearance = new BackgroundAppearance(Enum.Parse<BackgroundImageMode>(_backgroundMode.SelectedItem?.ToString() ?? "Cover"),
                 (byte)_opacity.Value, _enhanced.Checked);
             var draft = _original with
             {
