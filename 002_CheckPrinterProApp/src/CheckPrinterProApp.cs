@@ -13,7 +13,7 @@ namespace CheckPrinterPro.App;
 
 static class Program
 {
-    static ITechnicalLogger? _logger;
+    internal static ITechnicalLogger? _logger;
 
     [STAThread]
     static void Main(string[] args)
