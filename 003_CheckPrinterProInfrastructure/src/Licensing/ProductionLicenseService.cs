@@ -149,7 +149,7 @@ public sealed class ProductionLicenseService : ILicenseService
         var current = Verify(cached.Document, deviceId);
         // A cache that fails verification is not sent for refresh, so a tampered or foreign
         // document never reaches the server.
-        if (current.State is LicenseState.CorruptCache or LicenseState.ValidationRequired)
+        if (current.State is LicenseState.InvalidSignature or LicenseState.CorruptCache or LicenseState.ValidationRequired)
         {
             return new LicenseRefreshResult(false, current, null, null, "INVALID_CACHE");
         }
@@ -166,9 +166,9 @@ public sealed class ProductionLicenseService : ILicenseService
             }
 
             var refreshedStatus = Verify(response.LicenseDocument, deviceId);
-            // Only ValidationRequired is rejected here, so expired or revoked but correctly signed
+            // Only an untrusted signature is rejected here, so expired or revoked but correctly signed
             // documents are still cached and reported.
-            if (refreshedStatus.State == LicenseState.ValidationRequired)
+            if (refreshedStatus.State is LicenseState.InvalidSignature or LicenseState.ValidationRequired)
             {
                 return new LicenseRefreshResult(false, refreshedStatus, null, null, "UNTRUSTED_SERVER_RESPONSE");
             }
