@@ -1,6 +1,5 @@
 // Temporary stand-ins for types other helpers are writing concurrently, matching their contracts, so
 // the App compiles until the real ones are merged. Delete each one as it lands on main.
-using System.Reflection;
 using CheckPrinterPro.Core.Layout;
 using CheckPrinterPro.Core.Licensing;
 using CheckPrinterPro.Core.Persistence;
@@ -73,27 +72,6 @@ namespace CheckPrinterPro.Infrastructure.Updates
         public string? ManifestUrl { get; } = manifestUrl;
         public Task<UpdateCheckResult> CheckAsync(string installedVersion, CancellationToken cancellationToken = default) =>
             Task.FromResult(new UpdateCheckResult(UpdateCheckStatus.UnableToCheck, "Update checks are not available in this build."));
-    }
-}
-
-namespace CheckPrinterPro.Infrastructure.Licensing
-{
-    /// <summary>Stand-in: an unconfigured service, which refuses printing.</summary>
-    public static class ProductionLicensing
-    {
-        public static ProductionLicenseService Create(Assembly applicationAssembly, string applicationVersion) => new(
-            ProductionLicenseOptions.Create(null, null, null, applicationVersion), new Refusing(), new Refusing(), new Refusing(), new DpapiLicensePresentationStore());
-
-        private sealed class Refusing : ILicensingApiClient, IDeviceIdentityStore, ILicenseCacheStore
-        {
-            public Task<LicenseApiResponse> ActivateAsync(LicenseActivationRequest request, CancellationToken cancellationToken) => throw new NotSupportedException();
-            public Task<LicenseApiResponse> RefreshAsync(LicenseRefreshRequest request, CancellationToken cancellationToken) => throw new NotSupportedException();
-            public Task<LicenseApiResponse> DeactivateAsync(LicenseDeactivationRequest request, CancellationToken cancellationToken) => throw new NotSupportedException();
-            public Task<Guid> GetOrCreateAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-            public Task<CachedEntitlement?> LoadAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-            public Task SaveAsync(CachedEntitlement entitlement, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-            public Task ClearAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        }
     }
 }
 

@@ -75,7 +75,6 @@ public sealed class ProductionMainForm : CheckPrinterProForm
         Icon = ApplicationIconProvider.Load() ?? Icon;
         MinimumSize = new Size(900, 650);
         Size = new Size(_settings.WindowWidth, _settings.WindowHeight);
-        KeyPreview = true;
         // The drop-down calendar shows no day numbers under Mono unless its font is set.
         _date.CalendarFont = Font;
 
@@ -84,7 +83,7 @@ public sealed class ProductionMainForm : CheckPrinterProForm
         _printMode.Items.AddRange(Enum.GetValues(typeof(CheckPrintMode)).Cast<CheckPrintMode>().Select(CheckPrintModePolicy.DisplayName).ToArray());
         _printMode.SelectedIndex = (int)CheckPrintMode.Complete;
         _printModeDescription.Text = CheckPrintModePolicy.Description(CheckPrintMode.Complete);
-        foreach (var (title, width) in new[] { ("Time", 120), ("Numbers", 90), ("Printer", 110), ("Mode", 75), ("Result", 120), ("Advanced", 65), ("Recovery", 110), ("Note", 200) })
+        foreach (var (title, width) in new[] { ("Time", 120), ("Numbers", 90), ("Printer", 110), ("Mode", 120), ("Result", 140), ("Advanced", 65), ("Recovery", 110), ("Note", 200) })
             _activity.Columns.Add(title, width);
 
         _split.Panel1.Controls.Add(BuildEntryPanel());
@@ -122,12 +121,12 @@ public sealed class ProductionMainForm : CheckPrinterProForm
     }
 
     /// <summary>
-    /// Loads settings (after the first load), layout, printer, profiles and history, then shows the chosen profile.
+    /// Loads layout, printer, profiles and history (and, after a restore, the settings again), then
+    /// shows the chosen profile.
     /// </summary>
-    private async Task LoadDataAsync(Guid? selectProfileId)
+    private async Task LoadDataAsync(Guid? selectProfileId, bool reloadSettings = false)
     {
-        if (_settingsLoaded) _settings = await _settingsStore.LoadAsync();
-        _checkCount.Value = Math.Clamp(_settings.DefaultChecksPerSheet, 1, 3);
+        if (reloadSettings) _settings = await _settingsStore.LoadAsync();
         _layout = await _layouts.LoadAsync(BuiltInCheckLayouts.DefaultLayoutId);
         var inventory = _printers.GetInventory();
         _printerName = _settings.DefaultPrinterName ?? inventory.WindowsDefaultPrinter ?? inventory.InstalledPrinters.FirstOrDefault();
@@ -156,13 +155,21 @@ public sealed class ProductionMainForm : CheckPrinterProForm
     }
 
     /// <summary>
-    /// Makes the profile current and starts a fresh entry with its NEXT CHECK NUMBER.
+    /// Makes the profile current and starts a fresh entry with its NEXT CHECK NUMBER; the same profile
+    /// saved again keeps the entry and takes only its number.
     /// </summary>
     private async Task ShowProfileAsync(BankProfile? profile)
     {
+        var sameProfile = profile is not null && profile.Id == _profile?.Id;
         _profile = profile;
         Quietly(() => _profileChoice.SelectedIndex = profile is null ? -1 : _profileList.FindIndex(p => p.Id == profile.Id));
-        ResetEntry();
+        if (!sameProfile) ResetEntry();
+        else
+        {
+            Quietly(() => _nextNumber.Value = profile!.NextCheckNumber);
+            UpdateEntryState();
+            RefreshPreview();
+        }
         await RefreshActivityAsync();
         SetStatus(profile is null ? "Create a bank/check profile (File > New profile…) to begin." : "Profile: " + profile.DisplayName);
     }
@@ -230,7 +237,7 @@ public sealed class ProductionMainForm : CheckPrinterProForm
     {
         var count = (int)_checkCount.Value;
         _differentDetails.Enabled = count > 1;
-        for (var index = 1; index < _checks.Length; index++) _checks[index].Enabled = _differentDetails.Checked && index < count;
+        for (var index = 1; index < _checks.Length; index++) _checks[index].SetEnabled(_differentDetails.Checked && index < count);
         _numbers.Text = "Prints check number" + (count > 1 ? "s " : " ") + string.Join(", ", CheckNumberPolicy.Sequential((long)_nextNumber.Value, count));
     }
 
@@ -616,7 +623,7 @@ public sealed class ProductionMainForm : CheckPrinterProForm
             restored = form.Restored;
         }
         if (!restored) return;
-        await LoadDataAsync(_profile?.Id);
+        await LoadDataAsync(_profile?.Id, reloadSettings: true);
         SetStatus("Backup restored; profiles, settings and history were reloaded.");
     }
 
@@ -779,7 +786,7 @@ public sealed class ProductionMainForm : CheckPrinterProForm
         public Label Words { get; } = new() { AutoSize = true, MaximumSize = new Size(330, 0), ForeColor = Color.DarkSlateGray };
         public TextBox Memo { get; } = new() { Dock = DockStyle.Fill };
 
-        public bool Enabled { set { Payee.Enabled = value; Amount.Enabled = value; Memo.Enabled = value; } }
+        public void SetEnabled(bool enabled) { Payee.Enabled = enabled; Amount.Enabled = enabled; Memo.Enabled = enabled; }
 
         public void Clear() { Payee.Text = ""; Amount.Text = ""; Memo.Text = ""; Words.Text = ""; }
     }
