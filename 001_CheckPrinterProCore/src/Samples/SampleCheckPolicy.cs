@@ -10,6 +10,6 @@ public static class SampleCheckPolicy
     /// </summary>
     public static bool IsValidRoutingNumber(string? routingNumber, bool isSample) =>
         isSample
-            ? routingNumber is { Length: 9 } && routingNumber.All(char.IsDigit)
+            ? routingNumber is { Length: 9 } && routingNumber.All(char.IsAsciiDigit)
             : BankingValidation.IsValidAbaRoutingNumber(routingNumber);
 }

@@ -7,7 +7,7 @@ public static class BankingValidation
     /// </summary>
     public static bool IsValidAbaRoutingNumber(string? routingNumber)
     {
-        if (routingNumber is not { Length: 9 } || !routingNumber.All(char.IsDigit)) return false;
+        if (routingNumber is not { Length: 9 } || !routingNumber.All(char.IsAsciiDigit)) return false;
         int[] weights = [3, 7, 1, 3, 7, 1, 3, 7, 1];
         return routingNumber.Select((digit, index) => (digit - '0') * weights[index]).Sum() % 10 == 0;
     }
@@ -17,6 +17,6 @@ public static class BankingValidation
     /// </summary>
     public static bool IsValidAccountNumber(string? accountNumber) =>
         accountNumber is { Length: >= 4 and <= 17 }
-        && accountNumber.All(character => char.IsDigit(character) || character == '-')
-        && accountNumber.Any(char.IsDigit);
+        && accountNumber.All(character => char.IsAsciiDigit(character) || character == '-')
+        && accountNumber.Any(char.IsAsciiDigit);
 }
