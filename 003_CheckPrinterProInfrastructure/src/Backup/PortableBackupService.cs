@@ -119,8 +119,8 @@ public sealed class PortableBackupService
         var finalLayouts = MergeLayouts(currentLayouts, backup.Layouts, options);
         var finalHistory = MergeHistory(currentHistory, backup.PrintHistory, options.Mode);
         // Only assets referenced by the final profile set are staged; assets of backup profiles
-        // dropped by a Skip conflict, or current assets no longer referenced, are left out of the
-        // restored data.
+        // dropped by a KeepExisting conflict, or current assets no longer referenced, are left out
+        // of the restored data.
         var referencedAssets = finalProfiles.SelectMany(static x => x.ReferencedAssetIds)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var finalAssets = assetMap
@@ -555,8 +555,8 @@ public sealed class PortableBackupService
         {
             CheckLayout? existing = result.FirstOrDefault(
                 x => string.Equals(x.LayoutId, layout.LayoutId, StringComparison.OrdinalIgnoreCase));
-            // For an existing layout ID, Skip keeps the current layout, and ImportAsCopy copies
-            // only user-made layouts; other conflicting backup layouts are dropped.
+            // For an existing layout ID, KeepExisting keeps the current layout, and ImportAsCopy
+            // copies only user-made layouts; other conflicting backup layouts are dropped.
             if (existing is null)
             {
                 result.Add(layout);
@@ -605,13 +605,13 @@ public sealed class PortableBackupService
     {
         string profilePath = Path.Combine(root, "bank-profiles.v1.json");
         var profileStore = new EncryptedBankProfileRepository(profilePath);
-        // With no profiles the repository is never called, so an empty profile file is written
-        // directly to keep the staged set complete.
+        // With no profiles the repository is never called, so an empty container in the
+        // repository's own shape is written directly to keep the staged set complete.
         if (profiles.Count == 0)
         {
             await AtomicJsonFile.WriteAsync(
                     profilePath,
-                    new { version = 1, profiles = Array.Empty<BankProfile>() },
+                    new { formatVersion = 1, profiles = Array.Empty<BankProfile>() },
                     cancellationToken)
                 .ConfigureAwait(false);
         }
@@ -662,7 +662,7 @@ public sealed class PortableBackupService
         await profileStore.GetAllAsync(cancellationToken).ConfigureAwait(false);
     }
 
-    private static async Task WriteAssetAsync(
+    internal static async Task WriteAssetAsync(
         string path,
         byte[] content,
         CancellationToken cancellationToken)
@@ -698,7 +698,7 @@ public sealed class PortableBackupService
     /// Only the leading bytes are checked, together with a minimum length of eight bytes; the rest
     /// of the content is not parsed.
     /// </summary>
-    private static bool HasSupportedImageSignature(ReadOnlySpan<byte> content) =>
+    internal static bool HasSupportedImageSignature(ReadOnlySpan<byte> content) =>
         content.Length >= 8 &&
         ((content[0] == 0x89 &&
           content[1] == 0x50 &&
