@@ -7,7 +7,8 @@ namespace CheckPrinterPro.Printing.Fonts;
 
 /// <summary>
 /// Loads the embedded MICR font into a private collection; the font memory must stay allocated
-/// until disposal because the collection reads from it.
+/// until disposal because the collection reads from it. Fonts are made from the installed family
+/// of the same name when there is one.
 /// </summary>
 public sealed class MicrFontLoader : IMicrFontProvider, IDisposable
 {
@@ -46,10 +47,36 @@ public sealed class MicrFontLoader : IMicrFontProvider, IDisposable
         }
     }
 
+    /// <summary>
+    /// Prefers an installed "MICR Encoding" family, because a private family draws blank under
+    /// Mono's libgdiplus; otherwise uses the embedded one.
+    /// </summary>
     public Font CreateFont(float sizeInPoints)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
-        return new Font(_fonts.Families[0], sizeInPoints, FontStyle.Regular, GraphicsUnit.Point);
+        return new Font(InstalledFamily() ?? _fonts.Families[0], sizeInPoints, FontStyle.Regular, GraphicsUnit.Point);
+    }
+
+    /// <summary>
+    /// Windows throws for a family that is not installed, while Mono substitutes another family.
+    /// </summary>
+    private static FontFamily? InstalledFamily()
+    {
+        try
+        {
+            var family = new FontFamily(ExpectedFamilyName);
+            if (string.Equals(family.Name, ExpectedFamilyName, StringComparison.Ordinal))
+            {
+                return family;
+            }
+
+            family.Dispose();
+            return null;
+        }
+        catch (ArgumentException)
+        {
+            return null;
+        }
     }
 
     public void Dispose()

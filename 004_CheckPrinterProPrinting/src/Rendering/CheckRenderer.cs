@@ -22,6 +22,8 @@ namespace CheckPrinterPro.Printing.Rendering;
 /// </summary>
 public sealed class CheckRenderer : ICheckRenderer
 {
+    private static readonly bool IsMono = Type.GetType("Mono.Runtime") is not null;
+
     private readonly IMicrEncoder _micrEncoder;
     private readonly IMicrFontProvider _micrFontProvider;
     private readonly ISafeImageLoader _imageLoader;
@@ -285,7 +287,7 @@ public sealed class CheckRenderer : ICheckRenderer
                     Alignment = StringAlignment.Center,
                     LineAlignment = StringAlignment.Center
                 };
-                graphics.DrawString(watermark, font, brush, ToInches(bounds), format);
+                DrawString(graphics, watermark!, font, brush, ToInches(bounds), format);
             }
         }
         finally
@@ -391,7 +393,7 @@ public sealed class CheckRenderer : ICheckRenderer
             LineAlignment = StringAlignment.Center
         };
         graphics.DrawEllipse(pen, rectangle);
-        graphics.DrawString("LB", font, brush, rectangle, format);
+        DrawString(graphics, "LB", font, brush, rectangle, format);
     }
 
     private static void DrawFormStructure(
@@ -468,7 +470,49 @@ public sealed class CheckRenderer : ICheckRenderer
             _ => StringAlignment.Center
         };
 
-        graphics.DrawString(text, font, Brushes.Black, ToInches(bounds), format);
+        DrawString(graphics, text, font, Brushes.Black, ToInches(bounds), format);
+    }
+
+    /// <summary>
+    /// Draws text into a rectangle given in inches. Mono's libgdiplus ignores the inch page unit
+    /// for text, so the text is drawn in device units (inches times DPI), which Windows GDI+
+    /// places the same way; libgdiplus's printer surface measures text in points. libgdiplus also
+    /// sizes fonts for a 96 DPI display, so under Mono the font is scaled to the device.
+    /// </summary>
+    internal static void DrawString(Graphics graphics, string text, Font font, Brush brush, RectangleF inches, StringFormat format)
+    {
+        bool monoPrinter = IsMono && HasNoPixels(graphics);
+        float dpiX = monoPrinter ? 72f : graphics.DpiX;
+        float dpiY = monoPrinter ? 72f : graphics.DpiY;
+        Font? scaled = IsMono ? new Font(font.FontFamily, font.SizeInPoints * dpiY / 96f, font.Style, GraphicsUnit.Point) : null;
+        GraphicsUnit unit = graphics.PageUnit;
+        graphics.PageUnit = monoPrinter ? GraphicsUnit.Point : GraphicsUnit.Pixel;
+        try
+        {
+            graphics.DrawString(
+                text,
+                scaled ?? font,
+                brush,
+                new RectangleF(inches.X * dpiX, inches.Y * dpiY, inches.Width * dpiX, inches.Height * dpiY),
+                format);
+        }
+        finally
+        {
+            graphics.PageUnit = unit;
+            scaled?.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The libgdiplus printer surface has no pixels, so with the clip reset nothing is visible.
+    /// </summary>
+    private static bool HasNoPixels(Graphics graphics)
+    {
+        GraphicsState state = graphics.Save();
+        graphics.ResetClip();
+        bool empty = graphics.IsVisibleClipEmpty;
+        graphics.Restore(state);
+        return empty;
     }
 
     private void DrawOptionalImage(Graphics graphics, string? path, PhysicalRectangle bounds)
@@ -611,7 +655,7 @@ public sealed class CheckRenderer : ICheckRenderer
             or ArgumentException
             or ExternalException;
 
-    private static RectangleF ToInches(PhysicalRectangle value) => new(
+    internal static RectangleF ToInches(PhysicalRectangle value) => new(
         PhysicalUnits.ToInches(value.X),
         PhysicalUnits.ToInches(value.Y),
         PhysicalUnits.ToInches(value.Width),
