@@ -25,7 +25,7 @@ public sealed class ApplicationSettingsForm : CheckPrinterProForm
         AutoScaleMode = AutoScaleMode.Dpi;
         // Fixed size: minimum and maximum both equal the starting size, so the dialog cannot be
         // resized.
-        Text = "Application Settings"; StartPosition = FormStartPosition.CenterParent; Size = new Size(620, 320); MinimumSize = Size; MaximumSize = Size; ShowInTaskbar = false;
+        Text = "Application Settings"; StartPosition = FormStartPosition.CenterParent; Size = new Size(620, 420); MinimumSize = Size; MaximumSize = Size; ShowInTaskbar = false;
         _printer.Items.Add("(No default)");
         foreach (var name in installedPrinters) _printer.Items.Add(name);
         // A saved printer that is no longer installed falls back to "(No default)".
