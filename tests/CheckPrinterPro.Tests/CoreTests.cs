@@ -7,12 +7,7 @@ using CheckPrinterPro.Core.Money;
 using CheckPrinterPro.Core.Printing;
 using CheckPrinterPro.Core.Profiles;
 using CheckPrinterPro.Core.Validation;
-using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 
 namespace CheckPrinterPro.Tests;
 
@@ -232,7 +227,7 @@ public sealed class CoreTests
 
     private const string KeyId = "test-key";
     private static readonly DateTimeOffset Now = new(2020, 1, 1, 0, 0, 0, TimeSpan.Zero);
-    private static readonly AsymmetricCipherKeyPair SigningKeys = CreateSigningKeys();
+    private static readonly AsymmetricCipherKeyPair SigningKeys = TestSigning.NewKeyPair();
 
     [Theory]
     [InlineData("", LicenseState.Active, true)]
@@ -266,7 +261,7 @@ public sealed class CoreTests
             document = document with { Entitlement = entitlement with { CustomerDisplayName = "Someone else" } };
         var keys = new Dictionary<string, byte[]>
         {
-            [KeyId] = SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(SigningKeys.Public).GetDerEncoded()
+            [KeyId] = TestSigning.PublicKey(SigningKeys)
         };
 
         var status = SignedLicenseVerifier.Evaluate(document, keys, "CPRO", 1, deviceId,
@@ -312,21 +307,7 @@ public sealed class CoreTests
         Profile().ToCheckAccount(), new CheckPayee("Acme"), new CheckAmount(12.34m), new CheckNumber(number),
         new DateOnly(2024, 1, 2), null, new CheckImageOptions(), CheckSheetPosition.Top);
 
-    private static AsymmetricCipherKeyPair CreateSigningKeys()
-    {
-        var generator = new ECKeyPairGenerator();
-        generator.Init(new ECKeyGenerationParameters(SecObjectIdentifiers.SecP256r1, new SecureRandom()));
-        return generator.GenerateKeyPair();
-    }
-
-    private static SignedLicenseDocument Sign(LicenseEntitlement entitlement, string keyId)
-    {
-        var unsigned = new SignedLicenseDocument(SignedLicenseVerifier.CurrentFormatVersion, keyId,
-            "ECDSA_P256_SHA256", entitlement, "");
-        var payload = SignedLicenseVerifier.SerializePayload(unsigned);
-        var signer = SignerUtilities.GetSigner("SHA256withPLAIN-ECDSA");
-        signer.Init(true, SigningKeys.Private);
-        signer.BlockUpdate(payload, 0, payload.Length);
-        return unsigned with { Signature = Convert.ToBase64String(signer.GenerateSignature()) };
-    }
+    private static SignedLicenseDocument Sign(LicenseEntitlement entitlement, string keyId) =>
+        TestSigning.Sign(new SignedLicenseDocument(SignedLicenseVerifier.CurrentFormatVersion, keyId,
+            "ECDSA_P256_SHA256", entitlement, ""), SigningKeys);
 }

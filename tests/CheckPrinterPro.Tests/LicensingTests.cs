@@ -4,12 +4,7 @@ using System.Text;
 using CheckPrinterPro.Core.Licensing;
 using CheckPrinterPro.Core.Printing;
 using CheckPrinterPro.Infrastructure.Licensing;
-using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 
 namespace CheckPrinterPro.Tests;
 
@@ -21,7 +16,7 @@ public sealed class LicensingTests : IDisposable
 {
     private const string KeyId = "test-key";
     private readonly string _directory = Path.Combine(Path.GetTempPath(), "cpro-licensing-" + Guid.NewGuid().ToString("N"));
-    private readonly AsymmetricCipherKeyPair _trustedKey = NewKeyPair();
+    private readonly AsymmetricCipherKeyPair _trustedKey = TestSigning.NewKeyPair();
 
     public void Dispose()
     {
@@ -83,7 +78,7 @@ public sealed class LicensingTests : IDisposable
     [Fact]
     public async Task ServerDocumentSignedByAnUnconfiguredKeyIsNotTrusted()
     {
-        var foreignKey = NewKeyPair();
+        var foreignKey = TestSigning.NewKeyPair();
         var service = Service(new FakeApi(request => Signed(foreignKey, ((LicenseActivationRequest)request).DeviceId)));
 
         var result = await service.ActivateAsync(Request(LicenseKey.Create().Value));
@@ -101,7 +96,7 @@ public sealed class LicensingTests : IDisposable
         var api = new FakeApi(request => request switch
         {
             LicenseActivationRequest activation => Signed(_trustedKey, deviceId = activation.DeviceId),
-            LicenseRefreshRequest refresh => Signed(NewKeyPair(), refresh.DeviceId),
+            LicenseRefreshRequest refresh => Signed(TestSigning.NewKeyPair(), refresh.DeviceId),
             _ => new LicenseApiResponse(true, LicenseState.Missing, "DEACTIVATED", "Released.")
         });
         var service = Service(api);
@@ -167,18 +162,11 @@ public sealed class LicensingTests : IDisposable
         ProductionLicenseOptions.Create(
             "https://localhost:1/",
             KeyId,
-            Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(key.Public).GetDerEncoded()),
+            Convert.ToBase64String(TestSigning.PublicKey(key)),
             "2.0.0");
 
     private static LicenseActivationRequest Request(string key, string? email = null) =>
         new(key, "", 0, Guid.Empty, "", email);
-
-    private static AsymmetricCipherKeyPair NewKeyPair()
-    {
-        var generator = new ECKeyPairGenerator();
-        generator.Init(new ECKeyGenerationParameters(SecObjectIdentifiers.SecP256r1, new SecureRandom()));
-        return generator.GenerateKeyPair();
-    }
 
     /// <summary>
     /// A successful server reply whose document is signed (P1363 r||s) with the given key under KeyId.
@@ -195,13 +183,8 @@ public sealed class LicensingTests : IDisposable
                 Selnero1.Licensing.Contracts.LicenseKind.Standard, "Test Customer", DateTimeOffset.UtcNow, null,
                 deviceId, activationId, "registration-1", null, null, false),
             "");
-        var signer = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
-        signer.Init(true, key.Private);
-        var payload = SignedLicenseVerifier.SerializePayload(document);
-        signer.BlockUpdate(payload, 0, payload.Length);
         return new LicenseApiResponse(
-            true, LicenseState.Active, "ACTIVATED", "Activated.",
-            document with { Signature = Convert.ToBase64String(signer.GenerateSignature()) }, activationId);
+            true, LicenseState.Active, "ACTIVATED", "Activated.", TestSigning.Sign(document, key), activationId);
     }
 
     private sealed class FakeApi(Func<object, LicenseApiResponse> reply) : ILicensingApiClient
