@@ -92,9 +92,9 @@ public sealed class AboutHelpForm : CheckPrinterProForm
         updatePanel.Controls.Add(_checkForUpdates);
         updatePanel.Controls.Add(_updateStatus);
         page.Controls.Add(updatePanel);
-        // Brings the panel to the front of the z-order so Dock=Top is laid out first and the
+        // Sends the panel to the back of the z-order so Dock=Top is laid out first and the
         // filled text area takes the space left below it.
-        updatePanel.BringToFront();
+        updatePanel.SendToBack();
         return page;
     }
 
