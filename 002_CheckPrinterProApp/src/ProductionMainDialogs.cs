@@ -56,7 +56,7 @@ internal sealed class RecoveryStatusForm : CheckPrinterProForm
     public PrintRecoveryStatus Status => (PrintRecoveryStatus)Enum.Parse(typeof(PrintRecoveryStatus), _status.SelectedItem?.ToString() ?? nameof(PrintRecoveryStatus.NotReviewed));
 
     /// <summary>
-    /// A blank note is stored as none.
+    /// The history repository trims the note and stores a blank one as none.
     /// </summary>
-    public string? Note => string.IsNullOrWhiteSpace(_note.Text) ? null : _note.Text.Trim();
+    public string? Note => _note.Text;
 }
