@@ -9,10 +9,20 @@ namespace CheckPrinterPro.Infrastructure.Security;
 /// </summary>
 public sealed class WindowsDpapiProtector(string purpose) : ILocalDataProtector
 {
+    /// <summary>
+    /// Mono makes the per-user key on first use without a lock; callers at once would each make one.
+    /// </summary>
+    private static readonly object KeyLock = new();
+
     private readonly byte[] _entropy = Encoding.UTF8.GetBytes(purpose);
 
-    public byte[] Protect(ReadOnlySpan<byte> plaintext) =>
-        ProtectedData.Protect(plaintext.ToArray(), _entropy, DataProtectionScope.CurrentUser);
+    public byte[] Protect(ReadOnlySpan<byte> plaintext)
+    {
+        lock (KeyLock)
+        {
+            return ProtectedData.Protect(plaintext.ToArray(), _entropy, DataProtectionScope.CurrentUser);
+        }
+    }
 
     /// <summary>
     /// Data that does not unprotect is reported as InvalidDataException.
@@ -21,7 +31,10 @@ public sealed class WindowsDpapiProtector(string purpose) : ILocalDataProtector
     {
         try
         {
-            return ProtectedData.Unprotect(ciphertext.ToArray(), _entropy, DataProtectionScope.CurrentUser);
+            lock (KeyLock)
+            {
+                return ProtectedData.Unprotect(ciphertext.ToArray(), _entropy, DataProtectionScope.CurrentUser);
+            }
         }
         catch (CryptographicException exception)
         {
