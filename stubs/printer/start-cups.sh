@@ -14,10 +14,12 @@ if [ ${#missing[@]} -gt 0 ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
 fi
 
-if ! lpstat -r >/dev/null 2>&1; then
+# lpstat -r exits 0 either way; only what it prints tells whether the scheduler runs.
+scheduler_running() { [ "$(lpstat -r 2>/dev/null)" = 'scheduler is running' ]; }
+if ! scheduler_running; then
   setsid /usr/sbin/cupsd -f >/dev/null 2>&1 < /dev/null &
   for _ in $(seq 50); do
-    lpstat -r >/dev/null 2>&1 && break
+    scheduler_running && break
     sleep 0.1
   done
 fi
