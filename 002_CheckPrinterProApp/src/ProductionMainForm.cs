@@ -622,7 +622,8 @@ public sealed class ProductionMainForm : CheckPrinterProForm
             form.ShowDialog(this);
             restored = form.Restored;
         }
-        if (!restored) return;
+        // The dialog saves the chosen backup folder itself; take that up so closing does not write it back.
+        if (!restored) { _settings = await _settingsStore.LoadAsync(); return; }
         await LoadDataAsync(_profile?.Id, reloadSettings: true);
         SetStatus("Backup restored; profiles, settings and history were reloaded.");
     }
