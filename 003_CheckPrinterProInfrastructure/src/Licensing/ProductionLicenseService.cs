@@ -182,9 +182,9 @@ public sealed class ProductionLicenseService : ILicenseService
         }
         catch (Exception exception) when (IsServiceFailure(exception))
         {
-            // Offline fallback re-evaluates the cached document with cached revalidation enforced,
-            // so it cannot keep printing past the point the verifier allows without a successful
-            // refresh.
+            // Offline fallback re-evaluates the cached document with serviceUnavailable set: one that
+            // still passes the verifier's checks stays valid and is reported as
+            // LicensingServiceUnavailable; any other keeps the state the verifier gives it.
             var cachedStatus = SignedLicenseVerifier.Evaluate(
                 cached.Document,
                 _options.VerificationKeys,
