@@ -121,12 +121,10 @@ public sealed class ProductionMainForm : CheckPrinterProForm
     }
 
     /// <summary>
-    /// Loads layout, printer, profiles and history (and, after a restore, the settings again), then
-    /// shows the chosen profile.
+    /// Loads layout, printer, profiles and history, then shows the chosen profile.
     /// </summary>
-    private async Task LoadDataAsync(Guid? selectProfileId, bool reloadSettings = false)
+    private async Task LoadDataAsync(Guid? selectProfileId)
     {
-        if (reloadSettings) _settings = await _settingsStore.LoadAsync();
         _layout = await _layouts.LoadAsync(BuiltInCheckLayouts.DefaultLayoutId);
         var inventory = _printers.GetInventory();
         _printerName = _settings.DefaultPrinterName ?? inventory.WindowsDefaultPrinter ?? inventory.InstalledPrinters.FirstOrDefault();
@@ -622,9 +620,11 @@ public sealed class ProductionMainForm : CheckPrinterProForm
             form.ShowDialog(this);
             restored = form.Restored;
         }
-        // The dialog saves the chosen backup folder itself; take that up so closing does not write it back.
-        if (!restored) { _settings = await _settingsStore.LoadAsync(); return; }
-        await LoadDataAsync(_profile?.Id, reloadSettings: true);
+        // The dialog saves the chosen backup folder and a restore the settings, so both are taken up
+        // here; closing would otherwise write the old copy back.
+        _settings = await _settingsStore.LoadAsync();
+        if (!restored) return;
+        await LoadDataAsync(_profile?.Id);
         SetStatus("Backup restored; profiles, settings and history were reloaded.");
     }
 
