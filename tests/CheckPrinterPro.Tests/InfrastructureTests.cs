@@ -87,7 +87,7 @@ public sealed class InfrastructureTests : IDisposable
         var reread = new JsonPrinterProfileStore(At("printer-profiles.v1.json"));
         Assert.Equal(2, (await reread.GetAllAsync()).Count);
         var office = await reread.GetAsync("office PDF");
-        Assert.Equal((0f, -3f), (office!.HorizontalOffset, office.MicrVerticalOffset));
+        Assert.Equal(("OFFICE pdf", 0f, -3f), (office!.ProfileName, office.HorizontalOffset, office.MicrVerticalOffset));
         await Assert.ThrowsAsync<ArgumentException>(() => store.SaveAsync(PrinterProfile.DefaultFor(" ")));
     }
 

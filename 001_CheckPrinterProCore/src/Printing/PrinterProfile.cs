@@ -20,11 +20,11 @@ public sealed record PrinterProfile(
  public static PrinterProfile Default => DefaultFor(string.Empty);
 
  /// <summary>
- /// Zero offsets, Letter portrait and no calibration time, stamped with the current calibration
- /// version.
+ /// Named after the printer, with zero offsets, Letter portrait and no calibration time, stamped
+ /// with the current calibration version.
  /// </summary>
  public static PrinterProfile DefaultFor(string printerName) => new(
-  null!,
+  printerName,
   printerName,
   0,
   0,
