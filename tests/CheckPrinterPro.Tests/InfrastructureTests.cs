@@ -252,10 +252,22 @@ public sealed class InfrastructureTests : IDisposable
         var manifest = ReleaseManifestGenerator.Create(
             "CheckPrinter Pro", "2.1.0", "x64", DateTimeOffset.UtcNow, exe, installer, 1, "10.0.19041");
         await ReleaseManifestGenerator.WriteAsync(At("site/manifest.json"), manifest);
+        string previous = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = At("site");
+        try
+        {
+            // A bare file name is written in the current directory.
+            await ReleaseManifestGenerator.WriteAsync("copy.json", manifest);
+        }
+        finally
+        {
+            Environment.CurrentDirectory = previous;
+        }
 
         Assert.Equal(
             "039058c6f2c0cb492c533b0a4d14ef77cc0f78abccced5287d84a1a2011cfb81",
             manifest.Executable.Sha256);
+        Assert.Equal(File.ReadAllText(At("site/manifest.json")), File.ReadAllText(At("site/copy.json")));
         string json = File.ReadAllText(At("site/manifest.json"));
         var result = await new ApplicationUpdateChecker(new HttpClient(new FakeServer(HttpStatusCode.OK, json)), ManifestUrl)
             .CheckAsync("2.0.0");

@@ -13,4 +13,4 @@ public sealed record ReleaseManifest(
     ReleaseFile Executable,
     ReleaseFile Installer,
     int LayoutFormatVersion,
-    string MinimumWindowsVersion);
+    string? MinimumWindowsVersion);

@@ -30,7 +30,7 @@ public static class ReleaseManifestGenerator
             Describe(executablePath),
             Describe(installerPath),
             layoutFormatVersion,
-            minimumWindowsVersion!);
+            minimumWindowsVersion);
 
     /// <summary>
     /// Writes to a uniquely named temporary file in the same directory, then moves it over the
@@ -39,8 +39,9 @@ public static class ReleaseManifestGenerator
     public static async Task WriteAsync(string path, ReleaseManifest manifest,
         CancellationToken cancellationToken = default)
     {
-        // A bare root path has no directory and is rejected.
-        var directory = Path.GetDirectoryName(path)
+        // A bare root path has no directory and is rejected; a bare file name is in the current
+        // directory.
+        var directory = Path.GetDirectoryName(Path.GetFullPath(path))
             ?? throw new ArgumentException("Manifest path requires a directory.", nameof(path));
         Directory.CreateDirectory(directory);
 
