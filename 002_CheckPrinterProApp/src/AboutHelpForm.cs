@@ -42,9 +42,9 @@ public sealed class AboutHelpForm : CheckPrinterProForm
             _updateChecker = updateChecker;
         }
 
-        // Treats a null Process as failure; shell-launching a URL can return null even when it
-        // opened.
-        _launchOfficialPage = launchOfficialPage ?? (startInfo => Process.Start(startInfo) is not null);
+        // Only an exception is a failure; shell-launching a URL can return a null Process even when
+        // it opened.
+        _launchOfficialPage = launchOfficialPage ?? (startInfo => { Process.Start(startInfo)?.Dispose(); return true; });
         _checkForUpdates.Click += CheckForUpdates;
         _updateStatus.Text = "Installed version: " + CheckPrinterPro.App.ApplicationVersion.Current;
         AutoScaleMode = AutoScaleMode.Dpi;

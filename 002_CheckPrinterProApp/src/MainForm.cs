@@ -37,9 +37,9 @@ public sealed class ProfileEditorForm : CheckPrinterProForm
     /// <summary>
     /// A pending path means a newly chosen image and a remove flag means drop it; selecting one
     /// always clears the other. _saved suppresses the discard prompt on the close that follows a
-    /// save.
+    /// save, and _saving ignores Save while one is still running.
     /// </summary>
-    private string? _logoPath, _signaturePath, _backgroundPath; private bool _removeLogo, _removeSignature, _removeBackground, _dirty, _saved;
+    private string? _logoPath, _signaturePath, _backgroundPath; private bool _removeLogo, _removeSignature, _removeBackground, _dirty, _saved, _saving;
     private readonly TextBox _displayName = Field(), _holderName = Field(), _address1 = Field(), _address2 = Field(), _cityStateZip = Field(), _phone = Field();
     private readonly TextBox _bankName = Field(), _bankAddress1 = Field(), _bankAddress2 = Field();
     private readonly RoutingNumberTextBox _routing = new() { Name = "RoutingNumber", Dock = DockStyle.Fill };
@@ -164,9 +164,10 @@ public sealed class ProfileEditorForm : CheckPrinterProForm
     /// </summary>
     private async void SaveClicked(object? sender, EventArgs e)
     {
+        if (_saving) return;
         try
         {
-            _status.Text = ""; ValidateFields();
+            _saving = true; _status.Text = ""; ValidateFields();
             // With no selection the mode falls back to "Cover" (Fill/Crop). The drop-down only holds enum
             // names, so the parse cannot see free text.
             var appearance = new BackgroundAppearance(Enum.Parse<BackgroundImageMode>(_backgroundMode.SelectedItem?.ToString() ?? "Cover"),
@@ -193,6 +194,7 @@ public sealed class ProfileEditorForm : CheckPrinterProForm
             Profile = saved; _saved = true; DialogResult = DialogResult.OK; Close();
         }
         catch (Exception ex) { _status.Text = ex.Message; }
+        finally { _saving = false; }
     }
 
     /// <summary>
