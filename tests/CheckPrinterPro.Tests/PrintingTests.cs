@@ -6,6 +6,7 @@ using CheckPrinterPro.Core.Licensing;
 using CheckPrinterPro.Core.Micr;
 using CheckPrinterPro.Core.Models;
 using CheckPrinterPro.Core.Printing;
+using CheckPrinterPro.Core.Profiles;
 using CheckPrinterPro.Printing.Calibration;
 using CheckPrinterPro.Printing.Fonts;
 using CheckPrinterPro.Printing.Printing;
@@ -48,6 +49,31 @@ public sealed class PrintingTests : IDisposable
 
         Rectangle ink = Ink(page, Layout.Regions[0].Bounds, color => color.R > 200 && color.G < 200 && color.B < 200);
         Assert.Equal(red, !ink.IsEmpty);
+    }
+
+    [Fact]
+    public void TheBackgroundFillsTheCheckFadedToItsOpacity()
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+        using (var blue = new Bitmap(40, 20))
+        {
+            using (Graphics graphics = Graphics.FromImage(blue)) graphics.Clear(Color.Blue);
+            blue.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+        }
+
+        try
+        {
+            var images = new CheckImageOptions(BackgroundPath: path, BackgroundAppearance: BackgroundAppearance.Default with { OpacityPercent = 50 });
+            using Bitmap page = Render(Check() with { Images = images });
+
+            Color paper = page.GetPixel(300, 230);
+            Assert.InRange(paper.R, 120, 135);
+            Assert.Equal(255, paper.B);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
     }
 
     [Fact]

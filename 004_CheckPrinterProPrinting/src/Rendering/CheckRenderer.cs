@@ -107,13 +107,22 @@ public sealed class CheckRenderer : ICheckRenderer
         // Setting the resolution to match the pixel size keeps inch page units aligned with the
         // bitmap, so a one-inch region spans exactly dpi pixels.
         bitmap.SetResolution(dpi, dpi);
-        using Graphics graphics = Graphics.FromImage(bitmap);
-        // Bitmaps start transparent; clearing to white makes the preview look like paper and gives
-        // the faded background something to blend against.
-        graphics.Clear(Color.White);
-        RenderSheet(graphics, sheet, layout, printerProfile, options);
+        try
+        {
+            using Graphics graphics = Graphics.FromImage(bitmap);
+            // Bitmaps start transparent; clearing to white makes the preview look like paper and
+            // gives the faded background something to blend against.
+            graphics.Clear(Color.White);
+            RenderSheet(graphics, sheet, layout, printerProfile, options);
+        }
+        catch
+        {
+            bitmap.Dispose();
+            throw;
+        }
+
         // The caller owns the returned bitmap and must dispose it; only the Graphics is disposed
-        // here.
+        // here, and the bitmap too when rendering fails.
         return bitmap;
     }
 
@@ -481,12 +490,9 @@ public sealed class CheckRenderer : ICheckRenderer
     /// </summary>
     internal static void DrawString(Graphics graphics, string text, Font font, Brush brush, RectangleF inches, StringFormat format)
     {
-        bool monoPrinter = IsMono && HasNoPixels(graphics);
-        float dpiX = monoPrinter ? 72f : graphics.DpiX;
-        float dpiY = monoPrinter ? 72f : graphics.DpiY;
-        Font? scaled = IsMono ? new Font(font.FontFamily, font.SizeInPoints * dpiY / 96f, font.Style, GraphicsUnit.Point) : null;
         GraphicsUnit unit = graphics.PageUnit;
-        graphics.PageUnit = monoPrinter ? GraphicsUnit.Point : GraphicsUnit.Pixel;
+        (float dpiX, float dpiY) = UseDeviceUnits(graphics);
+        Font? scaled = IsMono ? new Font(font.FontFamily, font.SizeInPoints * dpiY / 96f, font.Style, GraphicsUnit.Point) : null;
         try
         {
             graphics.DrawString(
@@ -501,6 +507,17 @@ public sealed class CheckRenderer : ICheckRenderer
             graphics.PageUnit = unit;
             scaled?.Dispose();
         }
+    }
+
+    /// <summary>
+    /// Sets the page unit to device units and returns how many make an inch: pixels, or points on
+    /// the libgdiplus printer surface.
+    /// </summary>
+    private static (float X, float Y) UseDeviceUnits(Graphics graphics)
+    {
+        bool monoPrinter = IsMono && HasNoPixels(graphics);
+        graphics.PageUnit = monoPrinter ? GraphicsUnit.Point : GraphicsUnit.Pixel;
+        return monoPrinter ? (72f, 72f) : (graphics.DpiX, graphics.DpiY);
     }
 
     /// <summary>
@@ -598,16 +615,27 @@ public sealed class CheckRenderer : ICheckRenderer
 
             // The three points give the upper-left, upper-right and lower-left corners, which is
             // the DrawImage overload that accepts both a source rectangle and ImageAttributes.
-            graphics.DrawImage(
-                image,
-                [
-                    new PointF(destination.Left, destination.Top),
-                    new PointF(destination.Right, destination.Top),
-                    new PointF(destination.Left, destination.Bottom)
-                ],
-                sourceRectangle,
-                GraphicsUnit.Pixel,
-                attributes);
+            // libgdiplus scales only the first corner by the inch page unit, so the corners are
+            // given in device units, as DrawString does for text.
+            GraphicsUnit unit = graphics.PageUnit;
+            (float dpiX, float dpiY) = UseDeviceUnits(graphics);
+            try
+            {
+                graphics.DrawImage(
+                    image,
+                    [
+                        new PointF(destination.Left * dpiX, destination.Top * dpiY),
+                        new PointF(destination.Right * dpiX, destination.Top * dpiY),
+                        new PointF(destination.Left * dpiX, destination.Bottom * dpiY)
+                    ],
+                    sourceRectangle,
+                    GraphicsUnit.Pixel,
+                    attributes);
+            }
+            finally
+            {
+                graphics.PageUnit = unit;
+            }
         }
     }
 
