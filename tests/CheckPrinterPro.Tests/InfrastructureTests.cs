@@ -267,8 +267,8 @@ public sealed class InfrastructureTests : IDisposable
         Assert.Equal(
             "039058c6f2c0cb492c533b0a4d14ef77cc0f78abccced5287d84a1a2011cfb81",
             manifest.Executable.Sha256);
-        Assert.Equal(File.ReadAllText(At("site/manifest.json")), File.ReadAllText(At("site/copy.json")));
         string json = File.ReadAllText(At("site/manifest.json"));
+        Assert.Equal(json, File.ReadAllText(At("site/copy.json")));
         var result = await new ApplicationUpdateChecker(new HttpClient(new FakeServer(HttpStatusCode.OK, json)), ManifestUrl)
             .CheckAsync("2.0.0");
         Assert.Equal(
