@@ -12,7 +12,6 @@ using CheckPrinterPro.Core.Models;
 using CheckPrinterPro.Core.Printing;
 using CheckPrinterPro.Core.Profiles;
 using CheckPrinterPro.Printing.Fonts;
-using CheckPrinterPro.Printing.Rendering;
 
 namespace CheckPrinterPro.Printing.Rendering;
 
@@ -602,13 +601,13 @@ public sealed class CheckRenderer : ICheckRenderer
             using var attributes = new ImageAttributes();
             // Scaling only the alpha row fades the image; for example, 30 percent multiplies each
             // pixel's alpha by 0.3 and leaves color channels unchanged.
-            float transparency = appearance.OpacityPercent / 100f;
+            float opacity = appearance.OpacityPercent / 100f;
             var matrix = new ColorMatrix
             {
                 Matrix00 = 1,
                 Matrix11 = 1,
                 Matrix22 = 1,
-                Matrix33 = transparency,
+                Matrix33 = opacity,
                 Matrix44 = 1
             };
             attributes.SetColorMatrix(matrix);

@@ -28,7 +28,6 @@ public static class LayoutCalculator
         PrinterProfile profile)
     {
         // The layout is not used; only the region size and the two offsets determine the bounds.
-        _ = layout;
         return new PhysicalRectangle(
             region.OffsetX + profile.HorizontalOffset,
             region.OffsetY + profile.VerticalOffset,
