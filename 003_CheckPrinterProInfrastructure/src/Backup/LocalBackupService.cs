@@ -40,8 +40,8 @@ internal static class RestoreTransaction
         var processed = new List<(string Live, string Rollback, bool Directory)>();
         try
         {
-            foreach (var id in FileTargets) Replace(Path.Combine(stagingRoot, id), Path.Combine(liveRoot, id), Path.Combine(rollback, id), false, processed);
-            foreach (var id in DirectoryTargets) Replace(Path.Combine(stagingRoot, id), Path.Combine(liveRoot, id), Path.Combine(rollback, id), true, processed);
+            foreach (var name in FileTargets) Replace(Path.Combine(stagingRoot, name), Path.Combine(liveRoot, name), Path.Combine(rollback, name), false, processed);
+            foreach (var name in DirectoryTargets) Replace(Path.Combine(stagingRoot, name), Path.Combine(liveRoot, name), Path.Combine(rollback, name), true, processed);
             Directory.Delete(rollback, true);
         }
         catch

@@ -339,7 +339,7 @@ public sealed class PortableBackupService
         }
         if (payload.PrinterProfiles.Any(static x =>
             string.IsNullOrWhiteSpace(x.PrinterName) ||
-            x.CalibrationVersion > 1))
+            x.CalibrationVersion > PrinterProfile.CurrentCalibrationVersion))
         {
             throw new InvalidDataException("The backup contains an invalid printer profile.");
         }
@@ -349,7 +349,7 @@ public sealed class PortableBackupService
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .Count() != payload.Layouts.Count ||
             payload.Layouts.Any(static x =>
-                x.FormatVersion > 1 ||
+                x.FormatVersion > BuiltInCheckLayouts.CurrentFormatVersion ||
                 x.LayoutRevision <= 0 ||
                 string.IsNullOrWhiteSpace(x.LayoutId) ||
                 Path.GetFileName(x.LayoutId) != x.LayoutId))

@@ -4,7 +4,7 @@ using CheckPrinterPro.Core.Layout;
 
 namespace CheckPrinterPro.Infrastructure.Storage;
 
-public sealed partial class JsonCheckLayoutStore : ICheckLayoutStore
+public sealed class JsonCheckLayoutStore : ICheckLayoutStore
 {
     private readonly string _directory;
 
@@ -22,7 +22,7 @@ public sealed partial class JsonCheckLayoutStore : ICheckLayoutStore
         // Only the shipped built-in is recreated automatically. Customized or
         // otherwise user-owned layouts preserve their original missing-file error.
         if (!File.Exists(path)
-            && layoutId == "us-letter-three-per-page-v1")
+            && layoutId == BuiltInCheckLayouts.DefaultLayoutId)
         {
             // The built-in is written to disk first, so later loads read it back as an ordinary
             // file.
@@ -40,14 +40,14 @@ public sealed partial class JsonCheckLayoutStore : ICheckLayoutStore
                     "The check layout was not found.", path);
             // Older formats are still read; only newer ones are refused, while SaveAsync accepts
             // exactly version 1.
-            if (layout.FormatVersion > 1)
+            if (layout.FormatVersion > BuiltInCheckLayouts.CurrentFormatVersion)
             {
                 throw new NotSupportedException(
                     $"Layout format {layout.FormatVersion} is newer than this application supports.");
             }
             // Refit only the untouched, version-old bundled default. Never
             // relocate a saved custom layout or overwrite parsed customization.
-            if (layoutId == "us-letter-three-per-page-v1"
+            if (layoutId == BuiltInCheckLayouts.DefaultLayoutId
                 && layout.Origin == LayoutOrigin.BuiltInDefault
                 && layout.LayoutRevision
                     < BuiltInCheckLayouts.Default.LayoutRevision)
@@ -71,7 +71,7 @@ public sealed partial class JsonCheckLayoutStore : ICheckLayoutStore
     {
         // Same id rules as loading, so a saved layout can always be loaded by its id.
         ValidateId(layout.LayoutId);
-        if (layout.FormatVersion != 1)
+        if (layout.FormatVersion != BuiltInCheckLayouts.CurrentFormatVersion)
         {
             throw new NotSupportedException(
                 $"Layout format {layout.FormatVersion} cannot be saved by this version.");
@@ -87,7 +87,7 @@ public sealed partial class JsonCheckLayoutStore : ICheckLayoutStore
         ArgumentException.ThrowIfNullOrWhiteSpace(layoutId);
         // The pattern excludes path separators, so the id cannot leave the layout directory; "."
         // and ".." still match.
-        if (!SafeId().IsMatch(layoutId))
+        if (!SafeId.IsMatch(layoutId))
         {
             throw new ArgumentException(
                 "Layout ID may contain letters, digits, periods, underscores, and hyphens only.",
@@ -95,7 +95,5 @@ public sealed partial class JsonCheckLayoutStore : ICheckLayoutStore
         }
     }
 
-    private static Regex SafeId() => SafeIdPattern;
-
-    private static readonly Regex SafeIdPattern = new("^[A-Za-z0-9._-]+$", RegexOptions.Compiled);
+    private static readonly Regex SafeId = new("^[A-Za-z0-9._-]+$", RegexOptions.Compiled);
 }
