@@ -172,7 +172,7 @@ public sealed class ProductionMainForm : CheckPrinterProForm
         SetStatus(profile is null ? "Create a bank/check profile (File > New profile…) to begin." : "Profile: " + profile.DisplayName);
     }
 
-    // ---- M2 entry ----
+    // ---- Check entry ----
 
     private Control BuildEntryPanel()
     {
@@ -308,7 +308,7 @@ public sealed class ProductionMainForm : CheckPrinterProForm
 
     private string? AssetPath(string? assetId) => string.IsNullOrWhiteSpace(assetId) ? null : _assets.ResolvePath(assetId!);
 
-    // ---- M3 preview ----
+    // ---- Preview ----
 
     private Bitmap RenderPreview(CheckSheet sheet, CheckPrintMode mode) =>
         _renderer.RenderBitmap(sheet, _layout, _printerProfile, 100, CheckRenderOptions.ForProduction(mode));
@@ -327,7 +327,7 @@ public sealed class ProductionMainForm : CheckPrinterProForm
         old?.Dispose();
     }
 
-    // ---- M1 profiles ----
+    // ---- Profiles ----
 
     /// <summary>
     /// Asks before unsaved entry is dropped; the answer goes through ProfileSwitchPolicy.
@@ -391,7 +391,7 @@ public sealed class ProductionMainForm : CheckPrinterProForm
         if (_profileChoice.Items.Count > 0) _profileChoice.DroppedDown = true;
     }
 
-    // ---- M5 ----
+    // ---- NEXT CHECK NUMBER ----
 
     private async Task SaveNextNumberAsync()
     {
@@ -409,7 +409,7 @@ public sealed class ProductionMainForm : CheckPrinterProForm
         if (index >= 0) _profileList[index] = profile;
     }
 
-    // ---- M4 printing ----
+    // ---- Printing ----
 
     /// <summary>
     /// Prints the entry (or, for an intentional reprint, the given numbers with the current entry),
@@ -500,7 +500,7 @@ public sealed class ProductionMainForm : CheckPrinterProForm
         if (icon != MessageBoxIcon.None) MessageBox.Show(this, message, "Print", MessageBoxButtons.OK, icon);
     }
 
-    // ---- M6 recent print activity ----
+    // ---- Recent print activity ----
 
     private Control BuildActivityPanel()
     {
