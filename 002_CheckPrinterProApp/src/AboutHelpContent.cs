@@ -9,7 +9,7 @@ internal static class AboutHelpContent
     /// Version is resolved on each read, so the About text always matches the running build.
     /// </summary>
     public static string About =>
-        ("CheckPrinter Pro\nBralavo.com LLC\nVersion " + CheckPrinterPro.App.ApplicationVersion.Current + "\n\n" +
+        ("CheckPrinter Pro\nBralavo.com LLC\nVersion " + ApplicationVersion.Current + "\n\n" +
          "A focused Windows application for writing and printing ordinary checks.\n\n" +
          "MICR compatibility depends on the printer, ink or toner, check stock, driver settings, and physical testing. " +
          "Calibration and visual alignment do not constitute bank certification.\n\n" +

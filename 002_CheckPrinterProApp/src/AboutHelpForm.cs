@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net.Http;
-using CheckPrinterPro.App;
 using CheckPrinterPro.Infrastructure.Updates;
 
 namespace CheckPrinterPro.App;
@@ -46,7 +45,7 @@ public sealed class AboutHelpForm : CheckPrinterProForm
         // it opened.
         _launchOfficialPage = launchOfficialPage ?? (startInfo => { Process.Start(startInfo)?.Dispose(); return true; });
         _checkForUpdates.Click += CheckForUpdates;
-        _updateStatus.Text = "Installed version: " + CheckPrinterPro.App.ApplicationVersion.Current;
+        _updateStatus.Text = "Installed version: " + ApplicationVersion.Current;
         AutoScaleMode = AutoScaleMode.Dpi;
         Text = "CheckPrinter Pro — Help / About";
         StartPosition = FormStartPosition.CenterParent;
@@ -109,7 +108,7 @@ public sealed class AboutHelpForm : CheckPrinterProForm
         _updateStatus.Text = "Checking for updates…";
         try
         {
-            UpdateCheckResult result = await _updateChecker.CheckAsync(CheckPrinterPro.App.ApplicationVersion.Current);
+            UpdateCheckResult result = await _updateChecker.CheckAsync(ApplicationVersion.Current);
             _updateStatus.Text = result.Message;
             if (result.Status != UpdateCheckStatus.UpdateAvailable)
             {

@@ -1,3 +1,5 @@
+using CheckPrinterPro.Core.Profiles;
+
 namespace CheckPrinterPro.App;
 
 /// <summary>
@@ -8,7 +10,7 @@ public sealed class ApplicationSettingsForm : CheckPrinterProForm
     /// <summary>
     /// Kept so Result can copy every setting this form does not edit.
     /// </summary>
-    private readonly CheckPrinterPro.Core.Profiles.ApplicationSettings _originalSettings;
+    private readonly ApplicationSettings _originalSettings;
     private readonly ComboBox _printer = new() { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill };
     private readonly NumericUpDown _checks = new() { Minimum = 1, Maximum = 3, Dock = DockStyle.Fill };
     private readonly CheckBox _preview = new() { Text = "Preview before printing", AutoSize = true };
@@ -16,10 +18,10 @@ public sealed class ApplicationSettingsForm : CheckPrinterProForm
     /// <summary>
     /// Intensity is limited to 0–60 percent.
     /// </summary>
-    private readonly NumericUpDown _backgroundOpacity = new() { Minimum = 0, Maximum = 60, Dock = DockStyle.Fill };
+    private readonly NumericUpDown _backgroundOpacity = new() { Minimum = 0, Maximum = BackgroundAppearance.MaximumOpacityPercent, Dock = DockStyle.Fill };
     private readonly CheckBox _enhancedReadability = new() { Text = "Enhanced text readability", AutoSize = true };
 
-    public ApplicationSettingsForm(CheckPrinterPro.Core.Profiles.ApplicationSettings settings, IReadOnlyList<string> installedPrinters, string dataPath, string? currentProfileName, Action openCalibration)
+    public ApplicationSettingsForm(ApplicationSettings settings, IReadOnlyList<string> installedPrinters, string dataPath, string? currentProfileName, Action openCalibration)
     {
         _originalSettings = settings;
         AutoScaleMode = AutoScaleMode.Dpi;
@@ -31,10 +33,10 @@ public sealed class ApplicationSettingsForm : CheckPrinterProForm
         // A saved printer that is no longer installed falls back to "(No default)".
         _printer.SelectedItem = settings.DefaultPrinterName is not null && _printer.Items.Contains(settings.DefaultPrinterName) ? settings.DefaultPrinterName : "(No default)";
         _checks.Value = settings.DefaultChecksPerSheet; _preview.Checked = settings.PreviewBeforePrint;
-        _backgroundMode.Items.AddRange(Enum.GetNames<CheckPrinterPro.Core.Profiles.BackgroundImageMode>());
+        _backgroundMode.Items.AddRange(Enum.GetNames<BackgroundImageMode>());
         _backgroundMode.SelectedItem = settings.DefaultBackground.Mode.ToString();
         // Clamped because a stored value above 60 would make setting Value throw.
-        _backgroundOpacity.Value = Math.Clamp(settings.DefaultBackground.OpacityPercent, (byte)0, (byte)60);
+        _backgroundOpacity.Value = Math.Clamp(settings.DefaultBackground.OpacityPercent, (byte)0, BackgroundAppearance.MaximumOpacityPercent);
         _enhancedReadability.Checked = settings.DefaultBackground.EnhancedTextReadability;
         var table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = new Padding(16) };
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180));
@@ -55,15 +57,14 @@ public sealed class ApplicationSettingsForm : CheckPrinterProForm
     /// <summary>
     /// Builds a new record from the original; the passed-in settings object is not modified.
     /// </summary>
-    public CheckPrinterPro.Core.Profiles.ApplicationSettings Result(Guid? defaultProfileId) => _originalSettings with
+    public ApplicationSettings Result(Guid? defaultProfileId) => _originalSettings with
     {
         DefaultProfileId = defaultProfileId,
         DefaultPrinterName = _printer.SelectedIndex <= 0 ? null : _printer.SelectedItem?.ToString(),
         DefaultChecksPerSheet = decimal.ToInt32(_checks.Value),
         PreviewBeforePrint = _preview.Checked,
-        LastSelectedProfileId = defaultProfileId
-        ,
-        DefaultBackground = new CheckPrinterPro.Core.Profiles.BackgroundAppearance(Enum.Parse<CheckPrinterPro.Core.Profiles.BackgroundImageMode>(_backgroundMode.SelectedItem?.ToString() ?? "Cover"), (byte)_backgroundOpacity.Value, _enhancedReadability.Checked)
+        LastSelectedProfileId = defaultProfileId,
+        DefaultBackground = new BackgroundAppearance(Enum.Parse<BackgroundImageMode>(_backgroundMode.SelectedItem?.ToString() ?? "Cover"), (byte)_backgroundOpacity.Value, _enhancedReadability.Checked)
     };
     /// <summary>
     /// Appends a label and control as a new auto-sized row; rows are placed in call order.

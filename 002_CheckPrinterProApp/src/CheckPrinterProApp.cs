@@ -118,7 +118,7 @@ static class ReleaseSmokeVerifier
             }
 
             using var fonts = new MicrFontLoader();
-            if (!string.Equals(fonts.FamilyName, "MICR Encoding", StringComparison.Ordinal))
+            if (!string.Equals(fonts.FamilyName, MicrFontLoader.ExpectedFamilyName, StringComparison.Ordinal))
             {
                 throw new InvalidOperationException("Embedded MICR font did not load.");
             }
@@ -148,10 +148,9 @@ static class ReleaseSmokeVerifier
             using var form = new ProductionMainForm();
             return 0;
         }
-        catch (Exception exception)
+        catch (Exception)
         {
             // No account detail is written to stdout/stderr.
-            _ = exception;
             return 1;
         }
         finally
@@ -159,7 +158,7 @@ static class ReleaseSmokeVerifier
             // Cleanup failures are swallowed so that they can never change the exit code already
             // chosen.
             try { Directory.Delete(root, recursive: true); }
-            catch (Exception cleanup) { _ = cleanup; }
+            catch (Exception) { }
         }
     }
 }

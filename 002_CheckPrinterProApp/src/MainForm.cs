@@ -46,7 +46,7 @@ public sealed class ProfileEditorForm : CheckPrinterProForm
     private readonly TextBox _account = Field();
     private readonly NumericUpDown _nextNumber = new() { Name = "NextCheckNumber", Minimum = 1, Maximum = 999999999, Width = 180, Anchor = AnchorStyles.Left };
     private readonly ComboBox _backgroundMode = new() { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill };
-    private readonly TrackBar _opacity = new() { Minimum = 0, Maximum = 60, TickFrequency = 5, Dock = DockStyle.Fill };
+    private readonly TrackBar _opacity = new() { Minimum = 0, Maximum = BackgroundAppearance.MaximumOpacityPercent, TickFrequency = 5, Dock = DockStyle.Fill };
     private readonly Label _opacityValue = new() { AutoSize = true };
     private readonly CheckBox _enhanced = new() { Text = "Enhanced text readability", AutoSize = true };
     private readonly PictureBox _logoPreview = PreviewBox(), _signaturePreview = PreviewBox(), _backgroundPreview = PreviewBox();
@@ -147,7 +147,7 @@ public sealed class ProfileEditorForm : CheckPrinterProForm
         _bankAddress2.Text = profile.BankAddressLine2; _routing.Text = profile.RoutingNumber; _account.Text = profile.AccountNumber;
         // Stored values outside the control's 1 to 999999999 range are clamped here, because
         // assigning an out-of-range Value would throw.
-        _nextNumber.Value = (decimal)Math.Clamp(profile.NextCheckNumber, 1L, 999999999L);
+        _nextNumber.Value = Math.Clamp(profile.NextCheckNumber, 1L, 999999999L);
         _backgroundMode.SelectedItem = profile.Background.Mode.ToString();
         // The opacity is clamped to the track bar range of 0 to 60. A stored 80, for example,
         // loads as 60.
