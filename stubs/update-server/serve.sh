@@ -22,9 +22,9 @@ port="${2:-8080}"
 
 root="$(cd "$(dirname "${BASH_SOURCE[0]}")/../.." && pwd)"
 export MANIFEST_VERSION="$version"
-export APP_EXE="${APP_EXE:-$root/002_CheckPrinterProApp/bin/Debug/net48/CheckPrinterPro.App.exe}"
+export APP_EXE="${APP_EXE:-$root/CheckPrinterPro.App/bin/Debug/net48/CheckPrinterPro.App.exe}"
 export INSTALLER="${INSTALLER:-$APP_EXE}"
-infrastructure="${INFRASTRUCTURE_DLL:-$root/003_CheckPrinterProInfrastructure/bin/Debug/net48/CheckPrinterPro.Infrastructure.dll}"
+infrastructure="${INFRASTRUCTURE_DLL:-$root/CheckPrinterPro.Infrastructure/bin/Debug/net48/CheckPrinterPro.Infrastructure.dll}"
 export SITE_DIR="${SITE_DIR:-$(mktemp -d)}"
 for file in "$APP_EXE" "$INSTALLER" "$infrastructure"; do
   [[ -f "$file" ]] || { echo "Not found: $file (build the solution first)" >&2; exit 1; }
